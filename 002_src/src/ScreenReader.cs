@@ -182,12 +182,12 @@ namespace FiveOrdealsAccess
         public static string LastUtterance;
         public static float LastTime = -100f;
 
-        public static void Say(string text, bool interrupt, string logLine, bool remember = true)
+        public static void Say(string text, bool interrupt, string log, bool remember = false, bool important = false, bool outputLog = false)
         {
             if (string.IsNullOrEmpty(text)) return;
-            if (logLine != null) Plugin.Log?.LogInfo(logLine);
+            if (log != null) Plugin.Log?.LogInfo(log);
             LastTime = Plugin.SafeNow();
-            if (remember) LastUtterance = text;
+            if (remember || important || outputLog) LastUtterance = text;
             ScreenReader.Speak(text, interrupt);
         }
     }

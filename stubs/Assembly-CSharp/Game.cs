@@ -1,0 +1,48 @@
+// Stand-in for the game's own classes (The Five Ordeals, assembly Assembly-CSharp): only the
+// members the plug-in calls, behaving plainly. GlovalSet sits on the object tagged "gloval",
+// menulist on the object tagged "Main", CommonMenu on the menu canvas.
+using UnityEngine;
+
+// The game's global state: which screen is up, which row is chosen.
+public class GlovalSet : MonoBehaviour
+{
+    public int ViewNo;
+    public int MenuNum;
+    public int MenuPage;
+    public int nowMenuButton;
+}
+
+// The menu canvas and its commands.
+public class CommonMenu : MonoBehaviour
+{
+    public Sprite CheckLineSprite;
+
+    // The credits' leave button: back to the title screen.
+    public void CreditLeavButton()
+    {
+        GlovalSet gs = GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>();
+        gs.ViewNo = 444;
+        gs.MenuNum = 0;
+        gs.MenuPage = 0;
+    }
+
+    public void onEnterMenuButton(int command)
+    {
+    }
+
+    private void setChangeMainWindow(int window)
+    {
+    }
+
+    private void setCursolSet(int window)
+    {
+    }
+}
+
+// The current screen's menu commands.
+public class menulist : MonoBehaviour
+{
+    public int CanselButton = -1;
+
+    public int getCanselButton() { return CanselButton; }
+}
