@@ -4,7 +4,7 @@
 using UnityEngine;
 
 // The game's global state: which screen is up, which row is chosen.
-public class GlovalSet : MonoBehaviour
+public partial class GlovalSet : MonoBehaviour
 {
     public int ViewNo;
     public int MenuNum;
@@ -13,7 +13,7 @@ public class GlovalSet : MonoBehaviour
 }
 
 // The menu canvas and its commands.
-public class CommonMenu : MonoBehaviour
+public partial class CommonMenu : MonoBehaviour
 {
     public Sprite CheckLineSprite;
 
@@ -40,7 +40,7 @@ public class CommonMenu : MonoBehaviour
 }
 
 // The current screen's menu commands.
-public class menulist : MonoBehaviour
+public partial class menulist : MonoBehaviour
 {
     public int CanselButton = -1;
 
