@@ -9,8 +9,8 @@ namespace FiveOrdealsAccess.Sheet
 {
     /// <summary>
     /// The Sheet part's own plug-in: binds the maze settings, hands the
-    /// battle reader the summary filter, and each frame drives the maze
-    /// and battle readers.
+    /// battle reader the summary filter, and each frame drives the maze,
+    /// battle, character sheet and party readers.
     /// </summary>
     [BepInPlugin(PluginGuid, "Five Ordeals Access Sheet", Plugin.PluginVersion)]
     public class SheetPlugin : BaseUnityPlugin
@@ -39,8 +39,12 @@ namespace FiveOrdealsAccess.Sheet
             catch (Exception e) { NavLog("Compass install error: " + e.Message); }
             try { MazeBridge.Poll(); }
             catch (Exception e) { NavLog("Maze reader error: " + e.Message); }
-            try { BattleBridge.Tick(); }
+            try { SheetReaders.PointBattleRoots(); BattleBridge.Tick(); SheetReaders.PollAsks(); }
             catch (Exception e) { NavLog("Battle reader error: " + e.Message); }
+            try { SheetReaders.PollSheet(); }
+            catch (Exception e) { NavLog("Sheet reader error: " + e.Message); }
+            try { SheetReaders.PollParty(); }
+            catch (Exception e) { NavLog("Party reader error: " + e.Message); }
         }
 
         internal static void NavLog(string line)
