@@ -101,7 +101,7 @@ internal static class CreditsReader
         }
 
         int previous = _index;
-        _index = Mathf.Clamp(_index < 0 && move > 0 ? 0 : _index + move, 0, Lines.Count - 1);
+        _index = Mathf.Clamp(_index < 0 && move == 1 ? 0 : _index + move, 0, Lines.Count - 1);
         string text = Lines[_index];
         if (_index == previous)
         {

@@ -43,7 +43,8 @@ namespace Host
         }
 
         // The game's standing objects: its global state, the menu list, the event system and
-        // the menu canvas with CommonMenu, on the title screen.
+        // the menu canvas with CommonMenu (its cursor line sprite is the sprite named CheckLine),
+        // on the title screen.
         private static void BuildScene()
         {
             var gloval = new GameObject("GlovalSet") { tag = "gloval" };
@@ -51,7 +52,7 @@ namespace Host
             _gloval.ViewNo = 444;
             new GameObject("Main") { tag = "Main" }.AddComponent<menulist>();
             new GameObject("EventSystem").AddComponent<EventSystem>();
-            Ensure("CanvasComMenu(Clone)").gameObject.AddComponent<CommonMenu>();
+            Ensure("CanvasComMenu(Clone)").gameObject.AddComponent<CommonMenu>().CheckLineSprite = SpriteNamed("CheckLine");
         }
 
         private static void Run(string command)
@@ -117,8 +118,14 @@ namespace Host
         {
             string[] parts = rest.Split(new[] { ' ' }, 2);
             FieldInfo f = typeof(GlovalSet).GetField(parts[0]);
+            object target = _gloval;
+            if (f == null)
+            {
+                f = typeof(menulist).GetField(parts[0]);
+                target = GameObject.FindGameObjectWithTag("Main").GetComponent<menulist>();
+            }
             string raw = parts.Length > 1 ? parts[1] : "";
-            f.SetValue(_gloval, f.FieldType == typeof(string) ? raw : Convert.ChangeType(raw, f.FieldType, CultureInfo.InvariantCulture));
+            f.SetValue(target, f.FieldType == typeof(string) ? raw : Convert.ChangeType(raw, f.FieldType, CultureInfo.InvariantCulture));
         }
 
         private static void Add(string path, string[] arg)

@@ -26,16 +26,25 @@ public partial class CommonMenu : MonoBehaviour
         gs.MenuPage = 0;
     }
 
+    // Runs a menu command: the command is the number of the screen it opens.
     public void onEnterMenuButton(int command)
     {
+        GlovalSet gs = GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>();
+        gs.ViewNo = command;
+        gs.MenuNum = 0;
     }
 
+    // Makes the window the screen's active one.
     private void setChangeMainWindow(int window)
     {
+        GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>().MenuNum = window;
     }
 
+    // Puts the cursor on the window's row, BUTTON_ALL/ButtonM<window>, or on nothing.
     private void setCursolSet(int window)
     {
+        Transform row = transform.Find("BUTTON_ALL/ButtonM" + window);
+        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(row != null ? row.gameObject : null);
     }
 }
 

@@ -44,7 +44,7 @@ namespace UnityEngine.UI
         public float value { get; set; }
     }
 
-    // Takes typed text while it is focused: selected in the event system and activated.
+    // Takes typed text and Backspace while it is focused: selected in the event system and activated.
     public class InputField : Selectable
     {
         private bool _active;
@@ -60,6 +60,12 @@ namespace UnityEngine.UI
         public void ActivateInputField() { _active = true; }
         public void DeactivateInputField() { _active = false; }
         public void MoveTextEnd(bool shift) { caretPosition = text.Length; }
+
+        // Backspace deletes the last character while the field is focused.
+        private void Update()
+        {
+            if (isFocused && Input.GetKeyDown(KeyCode.Backspace) && text.Length > 0) text = text.Substring(0, text.Length - 1);
+        }
     }
 }
 
