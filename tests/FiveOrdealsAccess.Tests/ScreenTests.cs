@@ -92,6 +92,15 @@ namespace FiveOrdealsAccess.Tests
                 run.Spoken.Skip(2).Take(4));
         }
 
+        // A fight results screen's summary goes to the Sheet part's filter, which keeps it back.
+        [Fact]
+        public void SummaryFilterKeepsResultsScreenBack()
+        {
+            HostRun run = HostRun.Run("wait 0.5\ntext " + Menu + "/MAIN_PLATE/Exp = 120 experience\nset ViewNo 316\nwait 0.5\n");
+            Assert.Contains("Screen ViewNo 316: summary left to the filter", run.Output);
+            Assert.DoesNotContain("120 experience", run.Spoken);
+        }
+
         // Credits ends ("Top.", "End.") and a page with no lines.
         [Theory]
         [InlineData(true, "key Home\nkey UpArrow\n", "Top. Director: Taro Yamada")]
