@@ -78,7 +78,7 @@ namespace Host
                 case "show": Ensure(path).gameObject.SetActive(true); break;
                 case "hide": Ensure(path).gameObject.SetActive(false); break;
                 case "select": EventSystem.current.SetSelectedGameObject(rest == "none" ? null : Ensure(rest).gameObject); break;
-                default: Console.WriteLine("host: unknown command: " + command); break;
+                default: if (!ReadingCommands.Run(verb, path, value)) Console.WriteLine("host: unknown command: " + command); break;
             }
         }
 

@@ -57,7 +57,7 @@ namespace FiveOrdealsAccess.Tests
         }
 
         // examples/Host's output of the same configuration as these tests.
-        private static string HostDll()
+        internal static string HostDll()
         {
             var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             string config = bin.Parent.Name;

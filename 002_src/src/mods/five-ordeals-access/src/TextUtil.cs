@@ -24,7 +24,7 @@ namespace FiveOrdealsAccess
             // ALL-CAPS words of four or more letters are turned into capitalised words (three or
             // more when the text has no lowercase at all), so speech engines read them as words
             // instead of spelling them out.
-            if (CapsWordRegex.IsMatch(s))
+            if (CapsWord3Regex.IsMatch(s))
             {
                 bool noLower = true;
                 for (int i = 0; i < s.Length; i++) { if (char.IsLower(s[i])) { noLower = false; break; } }
