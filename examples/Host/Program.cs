@@ -52,6 +52,7 @@ namespace Host
             new GameObject("Main") { tag = "Main" }.AddComponent<menulist>();
             new GameObject("EventSystem").AddComponent<EventSystem>();
             Ensure("CanvasComMenu(Clone)").gameObject.AddComponent<CommonMenu>();
+            MazeCommands.Build();
         }
 
         private static void Run(string command)
@@ -78,7 +79,7 @@ namespace Host
                 case "show": Ensure(path).gameObject.SetActive(true); break;
                 case "hide": Ensure(path).gameObject.SetActive(false); break;
                 case "select": EventSystem.current.SetSelectedGameObject(rest == "none" ? null : Ensure(rest).gameObject); break;
-                default: Console.WriteLine("host: unknown command: " + command); break;
+                default: if (!MazeCommands.Run(verb, path, value)) Console.WriteLine("host: unknown command: " + command); break;
             }
         }
 
