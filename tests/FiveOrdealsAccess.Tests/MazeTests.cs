@@ -34,7 +34,7 @@ namespace FiveOrdealsAccess.Tests
         {
             HostRun run = RunMaze("wait 0.2\nkey PageDown\n" + Map + "party 1 0 0 N\nwait 0.2\n"
                 + "key PageDown\nkey PageDown\nkey PageDown\nkey Shift+PageDown\nkey Shift+PageDown\n"
-                + "key Delete\nkey Home\nkey End\nkey Shift+End\n");
+                + "key Delete\nkey Home\nkey End\nkey Shift+End\nkey Shift+PageDown\n");
             Assert.Equal(new[]
             {
                 "Not in the maze.",
@@ -48,6 +48,7 @@ namespace FiveOrdealsAccess.Tests
                 "Stairs down to Lower Halls, 3 steps, 3 north.",
                 "Facing north. Ahead open 15 then wall. Left open 14. Right open 1.",
                 "0 east, 0 north. Nothing here.",
+                "Signs, 1. Sign: Beware the pit., 2 east, 0 north, 2 steps, not visited.",
             }, Nav(run));
         }
 
