@@ -149,7 +149,7 @@ namespace Host
             return sprite;
         }
 
-        private static Component EnsureComponent(string path, Type type)
+        internal static Component EnsureComponent(string path, Type type)
         {
             GameObject go = Ensure(path).gameObject;
             return go.transform.GetComponents<Component>().FirstOrDefault(type.IsInstanceOfType) ?? go.AddComponent(type);

@@ -25,8 +25,7 @@ namespace Host
         // The TextMeshPro text at the path, made as the text command makes it.
         private static TMP_Text Tmp(string path)
         {
-            GameObject go = Program.Ensure(path).gameObject;
-            return go.GetComponent<TMP_Text>() ?? go.AddComponent<TextMeshProUGUI>();
+            return (TMP_Text)Program.EnsureComponent(path, typeof(TextMeshProUGUI));
         }
 
         // Frames at 60 a second of real time, for that many seconds.
