@@ -59,7 +59,7 @@ namespace Host
                         _messages.Lines[MessageSet.Key(japanese, Int(a[0]), i / 8, i % 8)] = lines[i];
                     return true;
                 case "party":
-                    GlovalSet gs = GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>();
+                    GlovalSet gs = GlovalSet.FromTag();
                     gs.PartyNowMap = Int(a[0]);
                     gs.PartyNowX = Int(a[1]);
                     gs.PartyNowY = Int(a[2]);

@@ -10,6 +10,12 @@ public partial class GlovalSet : MonoBehaviour
     public int MenuNum;
     public int MenuPage;
     public int nowMenuButton;
+
+    // The one on the object tagged "gloval".
+    public static GlovalSet FromTag()
+    {
+        return GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>();
+    }
 }
 
 // The menu canvas and its commands.
@@ -20,7 +26,7 @@ public partial class CommonMenu : MonoBehaviour
     // The credits' leave button: back to the title screen.
     public void CreditLeavButton()
     {
-        GlovalSet gs = GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>();
+        GlovalSet gs = GlovalSet.FromTag();
         gs.ViewNo = 444;
         gs.MenuNum = 0;
         gs.MenuPage = 0;
@@ -29,7 +35,7 @@ public partial class CommonMenu : MonoBehaviour
     // Runs a menu command: the command is the number of the screen it opens.
     public void onEnterMenuButton(int command)
     {
-        GlovalSet gs = GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>();
+        GlovalSet gs = GlovalSet.FromTag();
         gs.ViewNo = command;
         gs.MenuNum = 0;
     }
@@ -37,7 +43,7 @@ public partial class CommonMenu : MonoBehaviour
     // Makes the window the screen's active one.
     private void setChangeMainWindow(int window)
     {
-        GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>().MenuNum = window;
+        GlovalSet.FromTag().MenuNum = window;
     }
 
     // Puts the cursor on the window's row, BUTTON_ALL/ButtonM<window>, or on nothing.

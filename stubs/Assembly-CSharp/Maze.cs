@@ -27,7 +27,7 @@ public partial class CommonMenu
     // 208) is in the way. Stairs and teleporters take the party to their floor and square.
     public void foward_walk()
     {
-        GlovalSet gs = GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>();
+        GlovalSet gs = GlovalSet.FromTag();
         MapTools map = (MapTools)Object.FindObjectOfType(typeof(MapTools));
         int dir = gs.PartyNowMuki & 3;
         int code = map.Side(gs.PartyNowMap, gs.PartyNowY, gs.PartyNowX, dir);
@@ -41,9 +41,7 @@ public partial class CommonMenu
             gs.ViewNo = 208;
             return;
         }
-        int size = map.Size(gs.PartyNowMap);
-        gs.PartyNowX = (gs.PartyNowX + (dir == 1 ? 1 : dir == 3 ? -1 : 0) + size) % size;
-        gs.PartyNowY = (gs.PartyNowY + (dir == 0 ? 1 : dir == 2 ? -1 : 0) + size) % size;
+        map.Beyond(gs.PartyNowMap, dir, ref gs.PartyNowY, ref gs.PartyNowX);
         MapTools.Square at = map.At(gs.PartyNowMap, gs.PartyNowY, gs.PartyNowX);
         if (MapTools.Leads(at.EventId) && (at.EventId < 130 || map.getSinarioMapFlag(at.Flag, gs.PartyNowMap)))
         {
@@ -76,7 +74,7 @@ public partial class CommonMenu
 
     private void Turn(int by)
     {
-        GlovalSet gs = GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>();
+        GlovalSet gs = GlovalSet.FromTag();
         gs.PartyNowMuki = (gs.PartyNowMuki + by) & 3;
     }
 }
@@ -160,11 +158,17 @@ public class MapTools : MonoBehaviour
     // A side and the same side seen from the square beyond it.
     public void SetSide(int floor, int y, int x, int dir, int code)
     {
-        int size = Size(floor);
         At(floor, y, x).Sides[dir] = code;
-        int nx = (x + (dir == 1 ? 1 : dir == 3 ? -1 : 0) + size) % size;
-        int ny = (y + (dir == 0 ? 1 : dir == 2 ? -1 : 0) + size) % size;
-        At(floor, ny, nx).Sides[(dir + 2) & 3] = code;
+        Beyond(floor, dir, ref y, ref x);
+        At(floor, y, x).Sides[(dir + 2) & 3] = code;
+    }
+
+    // The square beyond a side; the floor wraps.
+    public void Beyond(int floor, int dir, ref int y, ref int x)
+    {
+        int size = Size(floor);
+        x = (x + (dir == 1 ? 1 : dir == 3 ? -1 : 0) + size) % size;
+        y = (y + (dir == 0 ? 1 : dir == 2 ? -1 : 0) + size) % size;
     }
 
     public void SetFlag(int flag, int floor) { _flags.Add((long)floor << 32 | (uint)flag); }
@@ -193,7 +197,7 @@ public class EventTools : MonoBehaviour
 
     private void Update()
     {
-        GlovalSet gs = GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>();
+        GlovalSet gs = GlovalSet.FromTag();
         if (gs.MazeSetUp) _stood.Add(Key(gs.PartyNowMap, gs.PartyNowY, gs.PartyNowX));
     }
 
@@ -226,7 +230,7 @@ public class MenuView : MonoBehaviour
 
     private void Update()
     {
-        GlovalSet gs = GameObject.FindGameObjectWithTag("gloval").GetComponent<GlovalSet>();
+        GlovalSet gs = GlovalSet.FromTag();
         if (!gs.MazeSetUp) return;
         if (gs.ViewNo == 201 || gs.ViewNo == 208)
         {
