@@ -78,12 +78,8 @@ namespace FiveOrdealsAccess.Sheet
         // under root, or under the party plate on screen when root is null.
         internal static PartyRow[] ReadPartyRows(Transform root)
         {
-            if (root == null)
-            {
-                GameObject plate = GameObject.Find(PartyPlatePath);
-                if (plate == null) return null;
-                root = plate.transform;
-            }
+            if (root == null) root = SheetReaders.Plate(PartyPlatePath);
+            if (root == null) return null;
             var rows = new PartyRow[PartyLogic.Slots];
             for (int i = 0; i < rows.Length; i++) rows[i] = new PartyRow();
             foreach (Transform t in root.GetComponentsInChildren<Transform>(false))

@@ -39,7 +39,7 @@ namespace FiveOrdealsAccess.Sheet
             BattleBridge.BattleRoot = fight ? Plate(BattlePartyPlatePath) : null;
         }
 
-        private static Transform Plate(string path)
+        internal static Transform Plate(string path)
         {
             GameObject g = GameObject.Find(path);
             return g != null ? g.transform : null;
