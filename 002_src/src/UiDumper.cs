@@ -23,6 +23,7 @@ namespace FiveOrdealsAccess
         private static readonly HashSet<int> KnownCanvases = new HashSet<int>();
         private static string _reason;
         private static float _due = -1f;
+        private static float _nextCanvasScan;
         private static int _count;
 
         public static void Init()
@@ -43,12 +44,18 @@ namespace FiveOrdealsAccess
         public static void Tick()
         {
             if (!AutoDumps) return;
-            foreach (Canvas canvas in UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            float now = Plugin.SafeNow();
+            // New root canvases, looked for at most every half second: the scan covers the scene.
+            if (now >= _nextCanvasScan)
             {
-                if (canvas != null && canvas.isRootCanvas && KnownCanvases.Add(canvas.GetInstanceID()))
-                    Request("canvas " + canvas.name, 1f);
+                _nextCanvasScan = now + 0.5f;
+                foreach (Canvas canvas in UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+                {
+                    if (canvas != null && canvas.isRootCanvas && KnownCanvases.Add(canvas.GetInstanceID()))
+                        Request("canvas " + canvas.name, 1f);
+                }
             }
-            if (_due >= 0f && Plugin.SafeNow() >= _due)
+            if (_due >= 0f && now >= _due)
             {
                 _due = -1f;
                 Write(_reason);
