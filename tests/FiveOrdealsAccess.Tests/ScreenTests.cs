@@ -101,15 +101,16 @@ namespace FiveOrdealsAccess.Tests
             Assert.DoesNotContain("120 experience", run.Spoken);
         }
 
-        // Credits ends ("Top.", "End.") and a page with no lines.
+        // Credits ends ("Top.", "End.") and a page with no lines; the maze keys stay quiet here.
         [Theory]
-        [InlineData(true, "key Home\nkey UpArrow\n", "Top. Director: Taro Yamada")]
+        [InlineData(true, "key Home\nkey PageUp\nkey PageDown\nkey Delete\nkey UpArrow\n", "Top. Director: Taro Yamada")]
         [InlineData(true, "key End\nkey DownArrow\n", "End. Thank you")]
         [InlineData(false, "key DownArrow\n", "No credit lines found")]
         public void CreditsEndsAndEmptyPage(bool lines, string keys, string expected)
         {
             HostRun run = HostRun.Run("wait 0.5\n" + (lines ? CreditLines : "show CanvasCredits/Credits\n") + "set ViewNo 889\nwait 1\n" + keys);
             Assert.Equal(expected, run.Spoken[run.Spoken.Length - 2]);
+            Assert.DoesNotContain("Not in the maze.", run.Spoken);
         }
 
         // Echo forms: a space as a word, a deleted character, the last one deleted.

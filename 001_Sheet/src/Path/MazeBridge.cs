@@ -288,8 +288,8 @@ namespace FiveOrdealsAccess.Sheet
             }
             if (!InMaze(game))
             {
-                // In a text entry screen this stays quiet.
-                if (!TextEntryView(game)) SheetPlugin.NavSay("Not in the maze.", true);
+                // In a text entry screen, and on the credits whose keys these are, this stays quiet.
+                if (!TextEntryView(game) && IntOf(game, "ViewNo", -1) != CreditsReader.CreditsView) SheetPlugin.NavSay("Not in the maze.", true);
                 return;
             }
 
