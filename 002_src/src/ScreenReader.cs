@@ -330,6 +330,7 @@ namespace FiveOrdealsAccess
             }
             catch (Exception)
             {
+                if (client != null) { try { client.Close(); } catch { } }
                 // Never keep speech that is older than the connection itself.
                 lock (_lock) _queue.Clear();
                 if (!_blockedLogged)
