@@ -712,6 +712,8 @@ namespace FiveOrdealsAccess.Sheet
 
         private static bool BindMessages()
         {
+            object lang = Member(Member(MenuObject(), "optionSet"), "messageText");
+            _messageLang = lang is bool && (bool)lang;
             if (Alive(_messageSet) && _messageText != null) return true;
             _messageCache.Clear();
             Type t = FindType("MessageSet");
@@ -720,8 +722,6 @@ namespace FiveOrdealsAccess.Sheet
             if (!Alive(_messageSet)) return false;
             _messageText = t.GetMethod("getMessageText",
                 new Type[] { typeof(bool), typeof(int), typeof(int), typeof(int) });
-            object lang = Member(Member(MenuObject(), "optionSet"), "messageText");
-            _messageLang = lang is bool && (bool)lang;
             if (!_messageLogged)
             {
                 _messageLogged = true;
