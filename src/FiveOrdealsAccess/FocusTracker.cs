@@ -30,7 +30,7 @@ internal static class FocusTracker
 
     // Screens that get only their name spoken on entry; every other screen gets a full
     // summary a moment after it turns.
-    private static bool HasOwnHeader(int v) => v == 444 || v == 889 || v == 1002 || v == 1003;
+    private static bool HasOwnHeader(int v) => v == 444 || v == CreditsReader.CreditsView || v == 1002 || v == 1003;
 
     // ViewNo -> screen name.
     private static readonly Dictionary<int, string> ScreenNames = new Dictionary<int, string>
@@ -199,7 +199,7 @@ internal static class FocusTracker
             _fallbackDueFrame = -1;
             // Credits/Options screens keep a "latched" MenuNum from the entered button,
             // so raw MenuNum means nothing on those screens.
-            bool unlatched = _lastViewNo == 889 || _lastViewNo == 1002 || _lastViewNo == 1003;
+            bool unlatched = _lastViewNo == CreditsReader.CreditsView || _lastViewNo == 1002 || _lastViewNo == 1003;
             if (SpeakIndexFallback && !unlatched && (now - _lastFallbackTime) > EntryDelay)
             {
                 _lastFallbackTime = now;

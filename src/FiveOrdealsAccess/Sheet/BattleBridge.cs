@@ -270,10 +270,10 @@ namespace FiveOrdealsAccess.Sheet
             var r = ResultsPlate();
             if (r == null || !r.gameObject.activeInHierarchy) return null;
 
-            var names = new string[6];
-            var xp = new string[6];
-            var gold = new string[6];
-            for (int i = 0; i < 6; i++)
+            var names = new string[PartyLogic.Slots];
+            var xp = new string[PartyLogic.Slots];
+            var gold = new string[PartyLogic.Slots];
+            for (int i = 0; i < PartyLogic.Slots; i++)
             {
                 string n = (i + 1).ToString();
                 names[i] = SheetPlugin.Field(r, $"MainBase/TextName{n}");

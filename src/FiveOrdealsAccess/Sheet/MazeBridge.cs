@@ -296,8 +296,8 @@ namespace FiveOrdealsAccess.Sheet
             if (del && !pageDown && !pageUp && !home && !end)
             {
                 MazeNav.DoorMode = (MazeNav.DoorMode + 1) % 3;
-                if (MazeNav.DoorMode == 0) Say("All doors.");
-                else if (MazeNav.DoorMode == 1) Say("Doors without dead ends.");
+                if (MazeNav.DoorMode == MazeNav.DoorsAll) Say("All doors.");
+                else if (MazeNav.DoorMode == MazeNav.DoorsNoDeadEnds) Say("Doors without dead ends.");
                 else Say("New doors only.");
                 return;
             }
@@ -328,9 +328,9 @@ namespace FiveOrdealsAccess.Sheet
             {
                 int dir = pageDown ? 1 : -1;
                 MazePoint[] first = null;
-                for (int t = 1; t <= 13; t++)
+                for (int t = 1; t <= MazeNav.CategoryCount; t++)
                 {
-                    int cat = ((_category + dir * t) % 13 + 13) % 13;
+                    int cat = ((_category + dir * t) % MazeNav.CategoryCount + MazeNav.CategoryCount) % MazeNav.CategoryCount;
                     MazePoint[] found = MazeNav.Collect(maze, x, y, cat);
                     if (found.Length == 0) continue;
                     _category = cat;
@@ -349,7 +349,7 @@ namespace FiveOrdealsAccess.Sheet
             MazePoint[] points = MazeNav.Collect(maze, x, y, _category);
             if (points.Length == 0)
             {
-                if (_category == 1 && MazeNav.DoorMode != 0)
+                if (_category == MazeNav.CategoryDoors && MazeNav.DoorMode != MazeNav.DoorsAll)
                     Say("No doors in this list. Press Delete to change it.");
                 else Say("No " + MazeNav.CategoryName(_category).ToLower() + " on this floor.");
                 return;
@@ -950,7 +950,7 @@ namespace FiveOrdealsAccess.Sheet
         {
             LiveMaze maze = Live(floor);
             if (maze == null) return;
-            if (MazeNav.NormalizeEdge(maze.Edge(x, y, dir)) != 2) return;
+            if (MazeNav.NormalizeEdge(maze.Edge(x, y, dir)) != MazeNav.Door) return;
             HashSet<int> set = RefusedSet(floor, true);
             int key = DoorKey(x, y, dir);
             if (set.Contains(key)) return;

@@ -471,7 +471,7 @@ namespace FiveOrdealsAccess.Sheet {
             for (int k = 1; k < things.Length; k++) {
                 if (!things[k]) continue;
                 string spoken = KindWord(k, null).ToLower();
-                found.Add((k == 1 || k == 2 || k == 9 ? spoken : "a " + spoken));
+                found.Add(k == PlaceStairsUp || k == PlaceStairsDown || k == PlaceTreasure ? spoken : "a " + spoken);
             }
             if (found.Count > 0) text += ", with " + string.Join(" and ", found.ToArray());
             return text;
@@ -513,7 +513,7 @@ namespace FiveOrdealsAccess.Sheet {
             int first = NormalizeKind(maze, x, y, dir);
             if (first == Wall) return "wall";
             if (first == Door) return "door";
-            int cx = x, cy = y, steps = 0, kind = 0;
+            int cx = x, cy = y, steps = 0, kind = Open;
             for (int i = 0; i < maze.Size; i++) {
                 int wall = NormalizeKind(maze, cx, cy, dir);
                 if (wall != Open) { kind = wall; break; }
@@ -521,7 +521,7 @@ namespace FiveOrdealsAccess.Sheet {
                 cy = NeighborY(cy, dir, maze.Size);
                 steps++;
             }
-            if (kind == 0) return "open";
+            if (kind == Open) return "open";
             string said = "open " + steps;
             if (full) said += kind == Door ? " then door" : " then wall";
             return said;

@@ -134,7 +134,7 @@ namespace FiveOrdealsAccess.Sheet
             };
             for (int i = 0; i < s.Items.Length; i++)
                 s.Items[i] = SheetPlugin.Field(panel, "Item" + (i + 1));
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < s.MageCur.Length; i++)
             {
                 string n = (i + 1).ToString();
                 s.MageCur[i] = SheetPlugin.Field(panel, "MageCur" + n);
