@@ -199,8 +199,8 @@ internal static class FocusTracker
             _fallbackDueFrame = -1;
             // Credits/Options screens keep a "latched" MenuNum from the entered button,
             // so raw MenuNum means nothing on those screens.
-            bool unlatched = _lastViewNo == CreditsReader.CreditsView || _lastViewNo == 1002 || _lastViewNo == 1003;
-            if (SpeakIndexFallback && !unlatched && (now - _lastFallbackTime) > EntryDelay)
+            bool latched = _lastViewNo == CreditsReader.CreditsView || _lastViewNo == 1002 || _lastViewNo == 1003;
+            if (SpeakIndexFallback && !latched && (now - _lastFallbackTime) > EntryDelay)
             {
                 _lastFallbackTime = now;
                 string label = MenuButtonLabel(_lastMenuNum) ?? NearCursorText() ?? "Item " + (_lastMenuNum + 1);

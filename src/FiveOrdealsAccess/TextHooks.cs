@@ -154,7 +154,7 @@ namespace FiveOrdealsAccess
         private static int PatchType(Type type, Target target)
         {
             int count = 0;
-            var postfixOpt = new HarmonyMethod(typeof(TextHooks).GetMethod(
+            var postfix = new HarmonyMethod(typeof(TextHooks).GetMethod(
                 target.IsOnEnable ? nameof(OnEnablePostfix) : nameof(TextChangedPostfix),
                 BindingFlags.Static | BindingFlags.NonPublic));
 
@@ -182,7 +182,7 @@ namespace FiveOrdealsAccess
                     _log.LogWarning(type.FullName + "." + propName + " setter not found");
                     continue;
                 }
-                if (TryPatch(setter, postfixOpt)) count++;
+                if (TryPatch(setter, postfix)) count++;
             }
 
             // every concrete, non-generic overload of the named methods
@@ -209,7 +209,7 @@ namespace FiveOrdealsAccess
                 foreach (MethodInfo m in methods)
                 {
                     if (m.IsAbstract || m.ContainsGenericParameters) continue;
-                    if (TryPatch(m, postfixOpt)) count++;
+                    if (TryPatch(m, postfix)) count++;
                 }
             }
 

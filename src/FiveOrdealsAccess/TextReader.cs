@@ -226,14 +226,13 @@ namespace FiveOrdealsAccess
                 return null;
             }
 
-            string nowLoadingPath = Path(comp, ref pathCache);
             // Loading screens: comment lines are never spoken, and "Now Loading…" at most
             // once a minute.
-            if (nowLoadingPath.IndexOf("NowLoading", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (fullPath.IndexOf("NowLoading", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 if (comp.gameObject.name.IndexOf("comment", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    if (LogFiltered) _log.LogInfo("[filtered loading comment] " + nowLoadingPath + ": " + clean);
+                    if (LogFiltered) _log.LogInfo("[filtered loading comment] " + fullPath + ": " + clean);
                     return null;
                 }
                 if (clean.StartsWith("Now Loading", StringComparison.OrdinalIgnoreCase))

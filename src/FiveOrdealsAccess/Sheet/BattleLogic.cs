@@ -129,7 +129,7 @@ namespace FiveOrdealsAccess.Sheet
         {
             if (names == null)
                 return null;
-            List<string> e = new List<string>();
+            List<string> amounts = new List<string>();
             List<List<string>> who = new List<List<string>>();
             int named = 0;
             for (int i = 0; i < names.Length; i++)
@@ -139,12 +139,12 @@ namespace FiveOrdealsAccess.Sheet
                 int x = Math.Max(0, ParseNumber(exp != null && i < exp.Length ? exp[i] : null));
                 int g = Math.Max(0, ParseNumber(gold != null && i < gold.Length ? gold[i] : null));
                 string key = x + "|" + g;
-                int at = e.IndexOf(key);
+                int at = amounts.IndexOf(key);
                 if (at < 0)
                 {
-                    e.Add(key);
+                    amounts.Add(key);
                     who.Add(new List<string>());
-                    at = e.Count - 1;
+                    at = amounts.Count - 1;
                 }
                 who[at].Add(names[i].Trim());
                 named++;
@@ -152,15 +152,15 @@ namespace FiveOrdealsAccess.Sheet
             if (named == 0)
                 return null;
             List<string> outputs = new List<string>();
-            for (int i = 0; i < e.Count; i++)
+            for (int i = 0; i < amounts.Count; i++)
             {
-                string[] p = e[i].Split('|');
+                string[] p = amounts[i].Split('|');
                 int x = int.Parse(p[0]);
                 int g = int.Parse(p[1]);
-                string names2 = e.Count == 1 ? (named > 1 ? "Each" : who[i][0]) : NameList(who[i]);
+                string subject = amounts.Count == 1 ? (named > 1 ? "Each" : who[i][0]) : NameList(who[i]);
                 if (x == 0 && g == 0)
                 {
-                    outputs.Add(e.Count == 1 ? "No experience or gold" : names2 + (who[i].Count == 1 ? " gains nothing" : " gain nothing"));
+                    outputs.Add(amounts.Count == 1 ? "No experience or gold" : subject + (who[i].Count == 1 ? " gains nothing" : " gain nothing"));
                     continue;
                 }
                 List<string> got = new List<string>();
@@ -169,11 +169,10 @@ namespace FiveOrdealsAccess.Sheet
                 if (g > 0)
                     got.Add(g + " gold");
                 string gets = string.Join(" and ", got.ToArray());
-                string who2 = names2;
-                string verb = who[i].Count == 1 || who2 == "Each" ? "gains" : "gain";
-                if (e.Count > 1 && who[i].Count > 1)
+                string verb = who[i].Count == 1 || subject == "Each" ? "gains" : "gain";
+                if (amounts.Count > 1 && who[i].Count > 1)
                     gets += " each";
-                outputs.Add(who2 + " " + verb + " " + gets);
+                outputs.Add(subject + " " + verb + " " + gets);
             }
             return string.Join(". ", outputs.ToArray()) + ".";
         }

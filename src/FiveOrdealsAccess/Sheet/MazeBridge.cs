@@ -82,7 +82,7 @@ namespace FiveOrdealsAccess.Sheet
         private static MethodInfo _rightTurn;
         private static MethodInfo _turnBack;
         private static bool _moveMiss;
-        private static object _mes;
+        private static object _masTools;
         private static object _dataSet;
         private static MethodInfo _eventText;
         private static MethodInfo _defE;
@@ -733,22 +733,22 @@ namespace FiveOrdealsAccess.Sheet
 
         private static void BindText()
         {
-            if (_textReady && Alive(_mes) && _eventText != null) return;
+            if (_textReady && Alive(_masTools) && _eventText != null) return;
             _textReady = false;
             object menu = MenuObject();
             if (menu == null) return;
-            object mes = Member(menu, "masTools");
-            if (!Alive(mes)) return;
-            MethodInfo mm = mes.GetType().GetMethod("TextEventData",
+            object masTools = Member(menu, "masTools");
+            if (!Alive(masTools)) return;
+            MethodInfo eventText = masTools.GetType().GetMethod("TextEventData",
                 new Type[] { typeof(int), typeof(bool) });
-            if (mm == null)
+            if (eventText == null)
             {
                 if (!_textLogged) { _textLogged = true; SheetPlugin.NavLog("TextEventData was not found."); }
                 return;
             }
-            _mes = mes;
-            _eventText = mm;
-            object set = Member(mes, "mazeSet");
+            _masTools = masTools;
+            _eventText = eventText;
+            object set = Member(masTools, "mazeSet");
             if (Present(set))
             {
                 _dataSet = set;
@@ -1230,11 +1230,11 @@ namespace FiveOrdealsAccess.Sheet
                 if (id == 2) return "castle";
                 if (id != 10 && id != 11 && id != 12 && id != 13 && id != 14 && id != 130 && id != 131) return null;
                 if (EventNo == null || EventNo2 == null || EventNo3 == null) return null;
-                int no1 = Call(EventNo, x, y);
-                int no2 = Call(EventNo2, x, y);
+                int toX = Call(EventNo, x, y);
+                int toY = Call(EventNo2, x, y);
                 int toFloor = Call(EventNo3, x, y);
                 if (toFloor < 0 || toFloor > 99) return null;
-                string text = MazeNav.TargetText(FloorLabel(toFloor), toFloor, no1, no2, Floor);
+                string text = MazeNav.TargetText(FloorLabel(toFloor), toFloor, toX, toY, Floor);
                 if (id == 130 || id == 131)
                 {
                     if (!FlagOpen(x, y)) text += " when unlocked";

@@ -414,13 +414,13 @@ namespace FiveOrdealsAccess.Sheet {
             int size = maze.Size;
             int sx = NeighborX(x, doorDir, size);
             int sy = NeighborY(y, doorDir, size);
-            string north = SideText(maze, sx, sy, x, y, x, y, doorDir);
-            string south = SideText(maze, x, y, sx, sy, x, y, doorDir);
+            string farSide = SideText(maze, sx, sy, x, y, x, y, doorDir);
+            string nearSide = SideText(maze, x, y, sx, sy, x, y, doorDir);
             string first = doorDir == 1 ? "East" : "North";
             string second = doorDir == 1 ? "West" : "South";
             var sides = new List<string>();
-            if (north != null) sides.Add(first + " side is " + north + ".");
-            if (south != null) sides.Add(second + " side is " + south + ".");
+            if (farSide != null) sides.Add(first + " side is " + farSide + ".");
+            if (nearSide != null) sides.Add(second + " side is " + nearSide + ".");
             return sides.Count == 0 ? null : string.Join(" ", sides.ToArray());
         }
 
