@@ -897,14 +897,14 @@ namespace FiveOrdealsAccess.Sheet
                 {
                     int at = p.Key.LastIndexOf('|');
                     if (at < 0) continue;
-                    string s = p.Key.Substring(0, at);
-                    string f = p.Key.Substring(at + 1);
+                    string scenario = p.Key.Substring(0, at);
+                    string floor = p.Key.Substring(at + 1);
                     foreach (int key in p.Value)
                     {
                         int dir = key & 3;
                         int y = (key >> 10) & 255;
                         int x = (key >> 2) & 255;
-                        lines.Add(s + "|" + f + "|" + x + "|" + y + "|" + dir);
+                        lines.Add(scenario + "|" + floor + "|" + x + "|" + y + "|" + dir);
                     }
                 }
                 System.IO.File.WriteAllLines(DoorsFile(), lines.ToArray());
