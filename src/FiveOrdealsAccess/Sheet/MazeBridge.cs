@@ -330,7 +330,7 @@ namespace FiveOrdealsAccess.Sheet
                 MazePoint[] first = null;
                 for (int t = 1; t <= MazeNav.CategoryCount; t++)
                 {
-                    int cat = ((_category + dir * t) % MazeNav.CategoryCount + MazeNav.CategoryCount) % MazeNav.CategoryCount;
+                    int cat = MazeNav.Wrap(_category + dir * t, MazeNav.CategoryCount);
                     MazePoint[] found = MazeNav.Collect(maze, x, y, cat);
                     if (found.Length == 0) continue;
                     _category = cat;
